@@ -150,10 +150,9 @@ namespace check_output
 					//Write output from .exe to console
 				}
 
-				// Splitting on '\r' alone leaves a leading '\n' on every line after the first when
-				// the output uses "\r\n", and Unix-style "\n" output stays one single line. Trim()
-				// below strips that newline from the message.
-				lineArray = outPut.Split('\r');
+				// Splitting on '\n' gives one line per element for "\n" and "\r\n" output alike;
+				// Trim() below strips a trailing '\r' from the message.
+				lineArray = outPut.Split('\n');
 				//Will store every line as one array element
 				rMessage = null;
 				//Will store the string for the plugin return message (visible in nagios)

@@ -29,8 +29,8 @@ namespace check_output.Tests
 		[Fact]
 		public void CheckReportsEachMatchingLine()
 		{
-			var (output, exitCode) = Run("path=/bin/echo", "args=an error", "exp=error;fail");
-			Assert.Equal("CRITICAL: Match:an error", output.Trim());
+			var (output, exitCode) = Run("path=/bin/sh", "args=-c \"echo line one; echo an error here; echo fail too; echo ok\"", "exp=error;fail");
+			Assert.Equal("CRITICAL: Match:an error here - Match:fail too", output.Trim());
 			Assert.Equal(2, exitCode);
 		}
 
