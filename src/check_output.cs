@@ -79,19 +79,19 @@ namespace check_output
                     // argument such as "helpme" triggers help.
                     if (arg.ToLower().StartsWith("path="))
                     {
-                        // Split('=')[1] keeps only the text between the first and second '=';
-                        // anything after a second '=' in the value is dropped.
-                        path = arg.Split('=')[1];
+                        // Split('=', 2)[1] keeps all of the text after the first '=', so a
+                        // value may itself hold '='.
+                        path = arg.Split('=', 2)[1];
                     }
                     if (arg.ToLower().StartsWith("args="))
                     {
-                        cmdArgs = arg.Split('=')[1];
+                        cmdArgs = arg.Split('=', 2)[1];
                     }
                     if (arg.ToLower().StartsWith("exp="))
                     {
                         // The value is split on ';' so each part becomes one alternative of the
                         // combined pattern; "exp=error;fail" gives "(error)|(fail)".
-                        exps = arg.Split('=')[1].Split(';');
+                        exps = arg.Split('=', 2)[1].Split(';');
                     }
                     if (arg.ToLower().StartsWith("debug"))
                     {
@@ -113,7 +113,7 @@ namespace check_output
                     }
                     if (arg.ToLower().StartsWith("timeout="))
                     {
-                        timeout = Conversions.ToInteger(arg.Split('=')[1]);
+                        timeout = Conversions.ToInteger(arg.Split('=', 2)[1]);
                     }
                 }
 

@@ -42,6 +42,14 @@ namespace check_output.Tests
 			Assert.Equal(0, exitCode);
 		}
 
+		[Fact]
+		public void ValueKeepsTextAfterItsSecondEquals()
+		{
+			var (output, exitCode) = Run("path=/bin/echo", "args=--level=3 error", "exp=level=3");
+			Assert.Equal("CRITICAL: Match:--level=3 error", output.Trim());
+			Assert.Equal(2, exitCode);
+		}
+
 		[Theory]
 		[InlineData("path=/bin/echo")]
 		[InlineData("exp=error")]
