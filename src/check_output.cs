@@ -30,6 +30,8 @@ namespace check_output
 		private static int timeout = 15;
 		//Time in seconds before the plugin times out
 		private static System.Timers.Timer _timer;
+		private static Process process;
+		//Will store the started customer exe, so a timeout can end it
 
 		static check_output()
 		{
@@ -250,12 +252,12 @@ namespace check_output
 				// Redirects the standard output of the application so we can catch it -> outPut
 				//   By doing this the popup can be closed automatically
 				string outPut;
-				Process process = Process.Start(startInfo);
+				process = Process.Start(startInfo);
 				//Starts the .exe process
 
 				StreamReader sr = process.StandardOutput;
 				// ReadToEnd returns only when the child closes its output, so a hanging child is
-				// ended only by the timer.
+				// ended only by the timer, which kills it.
 				outPut = sr.ReadToEnd();
 				//Reads cosole output from .exe
 
@@ -277,6 +279,7 @@ namespace check_output
 		/// </summary>
 		/// <param name="returnCode">Nagios return code</param>
 		/// <param name="message">Output text in nagios details if clicked on the alert</param>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static int ExitToNagios(int returnCode, string message)
 		{
 			// The timer is disabled first so a late Elapsed event does not print a second result
@@ -311,10 +314,13 @@ namespace check_output
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void pluginTimedout(object sender, EventArgs e)
 		{
-			// The handler runs on a timer thread, so the main thread may still be writing to the
-			// console when this message appears.
+			// The handler runs on a timer thread. It and ExitToNagios hold the same lock, so once it
+			// has killed the program, the main thread cannot print a second result.
+			process?.Kill(true);
+			//End the customer exe and the programs it started, so none is left running
 			ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
 			//Quit with UNKNOWN after n seconds
 		}

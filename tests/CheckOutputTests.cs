@@ -71,9 +71,13 @@ namespace check_output.Tests
 		[Fact]
 		public void RunningProgramTimesOut()
 		{
-			var (output, exitCode) = Run("path=/bin/sleep", "args=5", "exp=error", "timeout=1");
+			string marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			var (output, exitCode) = Run("path=/bin/sh", "args=-c \"sleep 2; touch " + marker + "\"", "exp=error", "timeout=1");
 			Assert.Equal("UNKNOWN: Plugin terminated. Timeout achieve (1 sec)", output.Trim());
 			Assert.Equal(3, exitCode);
+			//The program is killed at the timeout, so it never writes its marker
+			System.Threading.Thread.Sleep(2000);
+			Assert.False(File.Exists(marker));
 		}
 
 		[Theory]
