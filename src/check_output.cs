@@ -69,9 +69,7 @@ namespace check_output
 			bool match;
 			string rMessage;
 			string outPut;
-			string exp;
 			string pExp;
-			string lineString;
 
 			try
 			{
@@ -160,9 +158,8 @@ namespace check_output
 				//Will store the string for the plugin return message (visible in nagios)
 				pExp = null;
 				//Will store the modivfied search expression (Regular expression)
-				foreach (string exp_loopVariable in exps)
+				foreach (string exp in exps)
 				{
-					exp = exp_loopVariable;
 					// Each expression is wrapped in its own group so an alternation inside one
 					// expression does not combine with its neighbours.
 					pExp = pExp + "(" + exp + ")|";
@@ -176,9 +173,8 @@ namespace check_output
 					//Only for debug: Print the search expression
 				}
 				match = false;
-				foreach (string lineString_loopVariable in lineArray)
+				foreach (string lineString in lineArray)
 				{
-					lineString = lineString_loopVariable;
 					// The pattern is matched case-sensitively and unanchored, so it can hit
 					// anywhere in a line.
 					if (Regex.IsMatch(lineString, pExp))
