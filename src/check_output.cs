@@ -130,7 +130,7 @@ namespace check_output
                     Console.WriteLine("Path: " + path);
                     Console.WriteLine("Args: " + cmdArgs);
                     Console.WriteLine("Exp: " + string.Join(";", exps));
-                    Console.WriteLine("Timeout: " + Conversions.ToString(timeout));
+                    Console.WriteLine("Timeout: " + timeout);
                 }
                 //Init timer
                 //The whole plugin is allowed to run only 15 seconds unless parameter timeout= is set
@@ -317,7 +317,7 @@ namespace check_output
 			// has killed the program, the main thread cannot print a second result.
 			process?.Kill(true);
 			//End the customer exe and the programs it started, so none is left running
-			ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
+			ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + timeout + " sec)");
 			//Quit with UNKNOWN after n seconds
 		}
 
