@@ -327,9 +327,9 @@ namespace check_output
 		public static void PrintHelp()
 		{
 			Console.WriteLine();
-			Console.WriteLine("check_output - Revision: 1.1");
-			Console.WriteLine("Copyright (C) 2014 SydeLin GmbH");
-			Console.WriteLine("Report Bugs to:info@vendor.example");
+			Console.WriteLine(PROGRAMNAME + " - " + VERSION);
+			Console.WriteLine("Copyright (C) 2014 " + AUTHOR);
+			Console.WriteLine("Report Bugs to:" + EMAIL);
 			Console.WriteLine();
 			Console.WriteLine("check_output plugin for Nagios. Search for errormessages in program output with regular expression");
 			Console.WriteLine();
@@ -353,8 +353,8 @@ namespace check_output
 			//Print usage
 			Console.WriteLine();
 			Console.WriteLine("check_output path=<Path to customer.exe> args=<Arguments for customer exe>" + "\r\n");
-			Console.WriteLine("Copyright (C) 2014 SydeLin GmbH");
-			Console.WriteLine("Report Bugs to:info@vendor.example");
+			Console.WriteLine("Copyright (C) 2014 " + AUTHOR);
+			Console.WriteLine("Report Bugs to:" + EMAIL);
 			ExitToNagios(UNKNOWN, null);
 		}
 		/// <summary>
@@ -363,9 +363,9 @@ namespace check_output
 		public static void PrintVersion()
 		{
 			Console.WriteLine();
-			Console.WriteLine("check_output - Revision: 1.1");
-			Console.WriteLine("Copyright (C) 2014 SydeLin GmbH");
-			Console.WriteLine("Report Bugs to:info@vendor.example");
+			Console.WriteLine(PROGRAMNAME + " - " + VERSION);
+			Console.WriteLine("Copyright (C) 2014 " + AUTHOR);
+			Console.WriteLine("Report Bugs to:" + EMAIL);
 			ExitToNagios(UNKNOWN, null);
 		}
 	}
