@@ -211,9 +211,7 @@ namespace check_output
                 {
                     Console.WriteLine(ex.StackTrace);
                 }
-                // This path writes text but never calls ExitToNagios, so the timer stays enabled
-                // and the process exits with the code last passed to Environment.Exit, or 0 if
-                // none was.
+                // PrintUsage below ends in ExitToNagios, so an internal error exits with UNKNOWN.
                 Console.WriteLine("Internal Error. Maybe missing arguments or wrong path. Enable debug for details");
 				Console.WriteLine("\r\nERROR: " + ex.Message);
 				PrintUsage();
